@@ -325,9 +325,9 @@ namespace JianxiaBootstrap {
             if (task.IsFaulted) {
                 status.Text = "下载未完成";
                 Exception error = task.Exception.Flatten().InnerExceptions[0];
-                // IOException and InvalidOperationException messages are shown as written; any
-                // other error gets a general network hint.
-                detail.Text = error is IOException || error is InvalidOperationException ? error.Message : "暂时无法下载，请检查网络后重试。";
+                // IOException, InvalidDataException and InvalidOperationException messages are shown
+                // as written; any other error gets a general network hint.
+                detail.Text = error is IOException || error is InvalidDataException || error is InvalidOperationException ? error.Message : "暂时无法下载，请检查网络后重试。";
                 action.Text = "重试"; return;
             }
             try {
