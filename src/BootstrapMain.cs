@@ -95,7 +95,7 @@ namespace JianxiaBootstrap {
                 HttpWebRequest request = CreateRequest(current, start, end);
                 // Aborting on cancel unblocks a pending GetResponse or Read; the resulting error
                 // becomes a cancellation in DownloadPart.
-                using (CancellationTokenRegistration response = cancelled.Register(request.Abort))
+                using (CancellationTokenRegistration abort = cancelled.Register(request.Abort))
                 using (HttpWebResponse reply = (HttpWebResponse)request.GetResponse()) {
                 int status = (int)reply.StatusCode;
                 if (status >= 300 && status <= 399) {
