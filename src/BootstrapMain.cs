@@ -196,7 +196,7 @@ namespace JianxiaBootstrap {
             // This is a process-wide setting.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             // Allows at least four connections per host so all four workers can run at once.
-            ServicePointManager.DefaultConnectionLimit = Math.Max(4, ServicePointManager.DefaultConnectionLimit);
+            ServicePointManager.DefaultConnectionLimit = Math.Max(Workers, ServicePointManager.DefaultConnectionLimit);
             AssertSafePath(directory);
             // Checked again once the folder exists, in case a link appeared between the first
             // check and creation.
