@@ -277,7 +277,7 @@ namespace JianxiaBootstrap {
         long bytes;
         bool closing;
         internal DownloadWindow() {
-            Text = "剑侠情缘"; Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+            Text = "剑侠情缘"; Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             ClientSize = new Size(450, 205); StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
             BackColor = Color.FromArgb(250, 247, 240); ForeColor = Color.FromArgb(48, 43, 38);
